@@ -1,0 +1,5 @@
+using System.IO;
+
+namespace CyveRen {
+    class RtItem { public string Name, Url, File, Args; }
+}
