@@ -29,7 +29,7 @@ namespace CyveRen {
         // Every process whose main image lives in the game folder, matched by path,
         // except this launcher itself.
         public static List<Process> FindInFolder(string dir) {
-            string d = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string d = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string self = AppInfo.ExePath;
             int us = Process.GetCurrentProcess().Id;
             var list = new List<Process>();

@@ -47,14 +47,14 @@ internal class NoRangeServer{
             string[] pp=line.Split(' ');
             // A request line with no path gives "", which resolves to root itself and fails the
             // prefix check, so 404.
-            string rel=pp.Length>1? Uri.UnescapeDataString(pp[1]).TrimStart('/') : "";
+            string rel=pp.Length>1? Uri.UnescapeDataString(pp[1].Split('?')[0]).TrimStart('/') : "";
             Stream body=null; long bl=0;
             if(rel=="files.txt"){ body=new MemoryStream(filesTxt); bl=filesTxt.Length; }
             else {
                 // GetFullPath resolves ".." before the prefix check. root must be a full path
                 // without a trailing backslash, or nothing matches.
                 string p=Path.GetFullPath(Path.Combine(root,rel.Replace('/','\\')));
-                if(p.StartsWith(root+"\\",StringComparison.OrdinalIgnoreCase)&& File.Exists(p))
+                if(p.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&& File.Exists(p))
                 { body=new FileStream(p,FileMode.Open,FileAccess.Read,FileShare.ReadWrite); bl=body.Length; }
             }
             byte[] head=Encoding.ASCII.GetBytes(

@@ -73,7 +73,7 @@ namespace CyveRen
             string cmd = Api.GameArgs("  user@example.com ", "ab\\c\\");
             // The email is trimmed and quoted. The password's trailing backslash is doubled so it
             // can't escape the closing quote.
-            bool quoteOk = cmd == "-WOUpdatedOk -login \"user@example.com\" -pwd \"ab\\c\\\\\"";
+            bool quoteOk = cmd == "-WOUpdatedOk -ifzl " + AppInfo.GameLaunchId + " -login \"user@example.com\" -pwd \"ab\\c\\\\\"";
             Log.W("game args quoting: " + (quoteOk ? "PASS" : "FAIL") + "  " + cmd);
             ok &= quoteOk;
 
@@ -178,7 +178,7 @@ namespace CyveRen
             {
                 // Path relative to the source root with forward slashes, matching the files.txt
                 // format.
-                string rel = p.Substring(src.Length).TrimStart('\\').Replace('\\', '/');
+                string rel = p.Substring(src.Length).TrimStart(Path.DirectorySeparatorChar).Replace('\\', '/');
                 // Partial, segment, temp, text and log files are left out, so leftovers and state
                 // or log files in the source aren't listed.
                 if (rel.EndsWith(".part") || rel.EndsWith(".seg") || rel.EndsWith(".tmp") || rel.EndsWith(".txt") || rel.EndsWith(".log")) continue;
