@@ -6,6 +6,7 @@ namespace CyveRen {
         public bool NetError;                 // POST /api_Login.aspx failed (DNS / TCP / timeout / pin).
         public bool Ok;
         public int  SessionID, AccountStatus, CustomerID = -1;
+        public int  MinutesLeft;              // 4th answer field: minutes left of a suspension.
         public bool IpLocked;                 // Optional 5th answer field: "1" = account locked to an IP.
         public string Raw = "", Error = "";
     }
@@ -26,7 +27,7 @@ namespace CyveRen {
         }
 
         // ================================================================
-        // POST /api_Login.aspx, form username/password/computerid/Identifier; answers WO_0 <cid> <sid> <status>.
+        // POST /api_Login.aspx, form username/password/computerid/Identifier; answers WO_0 <cid> <sid> <status> <minutes left> <ip lock>.
         // ================================================================
         public static LoginResult Login(Config c, string email, string pwd) {
             var r = new LoginResult();
@@ -41,12 +42,13 @@ namespace CyveRen {
         }
         public static LoginResult ParseLogin(LoginResult r) {
             if (r.Raw.StartsWith("WO_0")) {
-                // "WO_0 <customer> <session> <status> ..."; an optional 5th field carries the IP-lock flag.
+                // "WO_0 <customer> <session> <status> <minutes left> ..."; an optional 5th field carries the IP-lock flag.
                 var p = r.Raw.Substring(4).Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 int cid, sid, st;
                 if (p.Length >= 3 && int.TryParse(p[0], out cid) && int.TryParse(p[1], out sid) && int.TryParse(p[2], out st)) {
                     r.Ok = true; r.CustomerID = cid; r.SessionID = sid; r.AccountStatus = st;
                     r.IpLocked = (p.Length >= 5 && p[4] == "1");
+                    if (p.Length >= 4) int.TryParse(p[3], out r.MinutesLeft);
                 }
                 else r.Error = "bad answer";
             }
