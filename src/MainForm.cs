@@ -155,7 +155,7 @@ namespace CyveRen
         // ---------- building blocks ----------
         static Label Lbl(Control parent, Font f, Color col, int x, int y, int w, int h)
         {
-            Label l = new Label { Font = f, ForeColor = col, BackColor = Color.Transparent, Location = new Point(x, y), Size = new Size(w, h), AutoEllipsis = true };
+            Label l = new Label { Font = f, ForeColor = col, Location = new Point(x, y), Size = new Size(w, h), AutoEllipsis = true };
             parent.Controls.Add(l);
             return l;
         }
@@ -193,7 +193,7 @@ namespace CyveRen
         // A small glyph from Fonts.Icon (a plain letter when it is missing) and a caption.
         static Panel Link(Control parent, string glyph, string letter, string text, int x, int y, int w, EventHandler click)
         {
-            Panel p = new Panel { Location = new Point(x, y), Size = new Size(w, 26), BackColor = Color.Transparent };
+            Panel p = new Panel { Location = new Point(x, y), Size = new Size(w, 26) };
             Font icon = Fonts.Icon(10f);
             Label g = Lbl(p, icon ?? Fonts.Bold(9f), Accent, 4, 4, 20, 20);
             g.Text = icon != null ? glyph : letter;
