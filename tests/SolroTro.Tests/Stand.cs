@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+// Mono 6.8 has crashed while test classes loaded types in parallel: run them one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CyveRen.Tests
 {
     // The stand-in server of stubs/ on a free loopback port, serving a fresh ROOT folder.
