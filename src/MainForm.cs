@@ -27,7 +27,7 @@ namespace CyveRen
         volatile bool updating, cancelled;
         bool runtimesAsked;
         int tip;
-        Stopwatch clock = new Stopwatch();
+        readonly Stopwatch clock = new Stopwatch();
 
         readonly Label lblLogo, lblTag, lblTagline, lblTipTopic, lblTipDetail, lblStatus, lblPct, lblSize, lblSpeed, lblCheck;
         readonly Label lblLoginMsg, lblRegMsg, lnkReg, lblPromoTitle, lblPromoSub, lnkGame2, lnkGame3;
@@ -128,7 +128,7 @@ namespace CyveRen
             // status, progress and the retry button
             lblStatus = Lbl(this, Fonts.Body(9.75f), Fore, 24, 480, 790, 44);
             lblStatus.Text = "กำลังตรวจสอบการอัปเดต...";
-            retry = Link(this, "\uE72C", "R", "ลองใหม่", 826, 484, 110, delegate { cancelled = false; Bg(RunUpdate); });
+            retry = Link(this, "\uE72C", "R", "ลองใหม่", 826, 484, 110, delegate { Bg(RunUpdate); });
             retry.BackColor = Box;
             retry.Visible = false;
             bar = new ProgressBar { Location = new Point(24, 528), Size = new Size(912, 12), Maximum = 1000 };
@@ -271,6 +271,7 @@ namespace CyveRen
             {
                 Log.Error(AppInfo.ExeDir, "launcher.ini: " + ex);
                 Say(lblStatus, "ตั้งค่าใน launcher.ini ไม่ถูกต้อง: " + Err.Inner(ex), 2);
+                btnReg.Enabled = false;
                 return;
             }
             Bg(delegate
