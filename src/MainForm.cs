@@ -122,8 +122,6 @@ namespace CyveRen
             lblPromoTitle = Lbl(promo, Fonts.Bold(11f), Accent, 12, 8, 282, 26);
             lblPromoSub = Lbl(promo, Fonts.Body(9f), Fore, 12, 34, 282, 20);
             Clickable(promo, delegate { Open(ui.PromoUrl); });
-            Clickable(lblPromoTitle, delegate { Open(ui.PromoUrl); });
-            Clickable(lblPromoSub, delegate { Open(ui.PromoUrl); });
 
             // status, progress and the retry button
             lblStatus = Lbl(this, Fonts.Body(9.75f), Fore, 24, 480, 790, 44);
@@ -184,10 +182,12 @@ namespace CyveRen
             return b;
         }
 
+        // The control and the controls in it open the same thing.
         static void Clickable(Control c, EventHandler click)
         {
             c.Cursor = Cursors.Hand;
             c.Click += click;
+            foreach (Control ch in c.Controls) Clickable(ch, click);
         }
 
         // A small glyph from Fonts.Icon (a plain letter when it is missing) and a caption.
@@ -199,7 +199,6 @@ namespace CyveRen
             g.Text = icon != null ? glyph : letter;
             Lbl(p, Fonts.Body(9.75f), Fore, 26, 3, w - 28, 22).Text = text;
             Clickable(p, click);
-            foreach (Control ch in p.Controls) Clickable(ch, click);
             parent.Controls.Add(p);
             return p;
         }
