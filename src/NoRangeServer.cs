@@ -60,8 +60,10 @@ internal class NoRangeServer{
             byte[] head=Encoding.ASCII.GetBytes(
                 body==null?"HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
                 :"HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: "+bl+"\r\nConnection: close\r\n\r\n");
+            using(body){
             st.Write(head,0,head.Length);
-            if(body!=null) using(body) body.CopyTo(st,65536);
+            if(body!=null) body.CopyTo(st,65536);
+            }
             }
         }catch{}
     }
