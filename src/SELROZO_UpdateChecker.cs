@@ -716,9 +716,9 @@ namespace CyveRen
                                 if (gameAnswer < 0) gameAnswer = (Host != null && Host.AskCloseGame(what)) ? 1 : 0;
                                 close = gameAnswer == 1;
                             }
-                            if (!close) { foreach (Process p in again) p.Dispose(); return "ERR|GAME|" + what + " is running (" + lastMsg + ")"; }
-                            GameProc.CloseAll(again, 8000);
+                            if (close) GameProc.CloseAll(again, 8000);
                             foreach (Process p in again) p.Dispose();
+                            if (!close) return "ERR|GAME|" + what + " is running (" + lastMsg + ")";
                             // The continue skips the backoff sleep but still uses up an attempt.
                             continue;     // locks released: retry straight away
                         }
