@@ -470,10 +470,11 @@ namespace CyveRen
                 Ui(delegate
                 {
                     btnReg.Enabled = true;
-                    Say(lblRegMsg, Api.RegisterMessage(code, c.Host), code == "OK" ? 0 : 2);
+                    string msg = Api.RegisterMessage(code, c.Host);
+                    Say(lblRegMsg, msg, code == "OK" ? 0 : 2);
                     if (code != "OK") return;
                     txtEmail.Text = email;
-                    Say(lblLoginMsg, Api.RegisterMessage(code, c.Host), 0);
+                    Say(lblLoginMsg, msg, 0);
                     ShowLogin(true);
                 });
             });
