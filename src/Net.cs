@@ -14,7 +14,7 @@ namespace CyveRen {
                 var sha = new System.Security.Cryptography.SHA256CryptoServiceProvider();
                 string h;
                 try { h = BitConverter.ToString(sha.ComputeHash(cert.GetPublicKey())).Replace("-", ""); }
-                finally { if (sha != null) ((IDisposable)sha).Dispose(); }
+                finally { sha.Dispose(); }
                 foreach (var pin in ApiPins) {
                     if (string.Equals(pin, h, StringComparison.OrdinalIgnoreCase)) return true;
                 }
