@@ -218,7 +218,7 @@ namespace CyveRen
             bool hasSeg = File.Exists(it.Seg);
 
             // .part already the exact size and a journal: resume from the journal.
-            if (have == it.Size && hasSeg != false)
+            if (have == it.Size && hasSeg)
             {
                 kept = ReadSeg(it);
                 if (kept != null) it.Fresh = false;
