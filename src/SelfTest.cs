@@ -113,7 +113,7 @@ namespace CyveRen
             ok &= badOk;
 
             // The password is masked here; only the argument layout is shown.
-            Log.W("game would start as: ExEWarZ_test.exe " + Api.GameArgs(email, "********"));
+            Log.W("game would start as: " + AppInfo.GameExe + " " + Api.GameArgs(email, "********"));
             Log.W("RESULT: " + (ok ? "OK" : "FAIL"));
             return ok ? 0 : 1;
         }

@@ -210,7 +210,7 @@ namespace CyveRen
 
             // disk-space check (plus a confirmation on a fresh install)
             long freeB = FreeBytes(gameDir);
-            bool fresh = !File.Exists(Path.Combine(gameDir, "ExEWarZ_test.exe"));
+            bool fresh = !File.Exists(Path.Combine(gameDir, AppInfo.GameExe));
             // Asks only on a fresh install that needs more than 50 MB. A fresh install is one
             // where the game exe is absent.
             if (fresh && need > 50L * 1024 * 1024 && !host.ConfirmFresh(gameDir, need, freeB))
